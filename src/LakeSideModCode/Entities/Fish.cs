@@ -286,6 +286,8 @@ namespace Celeste.Mod.LakeSideCode.Entities
 				noGravityTimer = 0.1f;
 
 			inventoryOnPickup = true;
+
+			if (FishType == FishType.Bomb) bombTimer = BombTime;
 		}
 
 		private bool HitSpring(Spring spring)

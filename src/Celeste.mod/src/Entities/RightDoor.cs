@@ -1,3 +1,4 @@
+using Celeste.Mod.Entities;
 using FMOD.Studio;
 using Microsoft.Xna.Framework;
 using Monocle;
@@ -28,7 +29,7 @@ namespace Celeste.Mod.LakeSideCode.Entities {
         private Vector2 start;
 
         private bool paused = false;
-        private readonly Coroutine routine;
+        private Coroutine routine;
 
         public bool FlagState { get => !string.IsNullOrEmpty(flag) ? (Scene as Level)?.Session.GetFlag(flag) ?? false : false; }
         public bool EndFlagState { get => !string.IsNullOrEmpty(flag) ? (Scene as Level)?.Session.GetFlag(endingFlag) ?? false : false; }
@@ -87,7 +88,7 @@ namespace Celeste.Mod.LakeSideCode.Entities {
                 }
             } else {
                 if (!EndFlagState && FlagState) {
-                    Add(new Coroutine(Sequence(), true));
+                    Add(routine = new Coroutine(Sequence(), true));
                 }
             }
         }
