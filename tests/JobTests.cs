@@ -73,12 +73,31 @@ public class JobTests : Play
     }
 
     [Fact]
+    public void J3_LeavingTheGroundMidStruggleEndsTheStruggle()
+    {
+        Load(Data(Lake, 200, 150, 120, 30, "fish=Trout"));
+        FishingHUD hud = Find<FishingHUD>();
+        Fishing fishing = Player.Get<Fishing>();
+        Mod.HasFishingRod = true;
+        Press(Input.Dash);
+        Until(() => Field<FMOD.Studio.EventInstance>(fishing, "catchAudio") != null);
+        Player.Position.Y -= 20;
+        Step();
+
+        Assert.Equal(Player.StNormal, Player.StateMachine.State);
+        Assert.Null(Field<FMOD.Studio.EventInstance>(fishing, "catchAudio"));
+        Assert.False(hud.struggling);
+        Assert.True(Level.CanRetry);
+    }
+
+    [Fact]
     public void J4_TheFirstCatchOfATypeIsDiscovered()
     {
         Load(Data(Lake, 200, 150, 120, 30, "fish=Bass"));
         CastAndWait();
 
         NewfishPopup popup = Find<NewfishPopup>();
+        VirtualRenderTarget popupTarget = Field<VirtualRenderTarget>(popup, "newFishTarget");
         Assert.Equal("LakeSideCode_Bass", popup.Get<Sprite>().CurrentAnimationID);
         Assert.Equal(FishType.Bass, Mod.FishDiscoveryFish);
         Assert.False(Level.CanRetry);
@@ -87,6 +106,7 @@ public class JobTests : Play
 
         Step(60);
         Assert.Null(Find<NewfishPopup>());
+        Assert.True(popupTarget.IsDisposed);
         CastAndWait();
         Assert.Equal(2, Mod.CatchCounter[FishType.Bass]);
         Assert.Null(Find<NewfishPopup>());
@@ -246,5 +266,17 @@ public class JobTests : Play
 
         Level.TransitionTo("shore");
         Assert.Equal(new Vector2(360, 64), Find<StartDoor>().Position);
+    }
+
+    [Fact]
+    public void J12_TheStartDoorSlidesInARoomWithNoAmbience()
+    {
+        Load(Data("LakeSideCode/StartDoor", 40, 112, values: "flag=door;endFlag=door_open;duration=1", nodes: new Vector2(40, 64)));
+        Audio.CurrentAmbienceEventInstance = null;
+        Level.Session.SetFlag("door");
+        Step(70);
+
+        Assert.Equal(new Vector2(40, 64), Find<StartDoor>().Position);
+        Assert.True(Level.Session.GetFlag("door_open"));
     }
 }

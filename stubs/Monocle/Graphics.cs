@@ -204,6 +204,7 @@ namespace Monocle
     public class VirtualRenderTarget : IDisposable
     {
         public readonly int Width, Height;
+        public bool IsDisposed { get; private set; }
 
         public VirtualRenderTarget(int width, int height)
         {
@@ -213,7 +214,7 @@ namespace Monocle
 
         public Rectangle Bounds => new Rectangle(0, 0, Width, Height);
 
-        public void Dispose() { }
+        public void Dispose() => IsDisposed = true;
 
         // There is no GPU texture behind it.
         public static implicit operator RenderTarget2D(VirtualRenderTarget target) => null;

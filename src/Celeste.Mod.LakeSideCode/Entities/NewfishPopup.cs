@@ -62,6 +62,12 @@ public class NewfishPopup : Entity
         RemoveSelf();
     }
 
+    public override void Removed(Scene scene)
+    {
+        newFishTarget?.Dispose();
+        base.Removed(scene);
+    }
+
     public void BeforeRender()
     {
         if (Scene.Paused) return;

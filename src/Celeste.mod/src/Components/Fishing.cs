@@ -335,6 +335,10 @@ namespace Celeste.Mod.LakeSideCode.Components {
             fsh.sprite.Visible = false;
             fsh.lure?.RemoveSelf();
             fsh.lure = null;
+            fsh.catchAudio?.stop(STOP_MODE.IMMEDIATE);
+            fsh.catchAudio = null;
+            if (fsh.hud != null) fsh.hud.struggling = false;
+            if (LakeSideCodeModule.Session.FishDiscoveryFade >= 1f) player.SceneAs<Level>().CanRetry = true;
             Input.Dash.ConsumePress();
             return nextState;
         }

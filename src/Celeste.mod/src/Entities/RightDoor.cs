@@ -109,7 +109,8 @@ namespace Celeste.Mod.LakeSideCode.Entities {
             if (player is null) yield break;
             inSequence = true;
             MoveTo(start);
-            Audio.CurrentAmbienceEventInstance.getVolume(out var volume, out var _ );
+            float volume = 0f;
+            Audio.CurrentAmbienceEventInstance?.getVolume(out volume, out var _ );
             PlaySound();
             level.NextColorGrade(colorgradeB, 1f / duration);
             for (float i = 0f; i < 1f; i += Engine.DeltaTime / duration) {
