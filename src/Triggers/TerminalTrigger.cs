@@ -96,7 +96,7 @@ public class TerminalTrigger : Trigger
 			get
 			{
 				Vector2 floor = Calc.Floor(level.Camera.Position);
-				return (parent.nodePosition - floor) * 6f - new Vector2(960f, 540f);
+				return (parent.nodePosition - floor) * 6f - new Vector2(screenCenterX, screenCenterY);
 			}
 		}
 
@@ -134,12 +134,12 @@ public class TerminalTrigger : Trigger
 			this.parent = parent;
 			base.depth = -1000000;
 			state = new StateMachine(10);
-			state.SetCallbacks(0, null, OpeningCoroutine);
-			state.SetCallbacks(1, SelectionUpdate, null, SelectionBegin);
-			state.SetCallbacks(2, InfoUpdate, null, InfoBegin);
-			state.SetCallbacks(3, null, ClosingCoroutine);
-			state.SetCallbacks(4, InfoUpdate, InfoOpeningCoroutine, InfoOpeningBegin);
-			state.SetCallbacks(5, SelectionUpdate, InfoClosingCoroutine);
+			state.SetCallbacks(StOpening, null, OpeningCoroutine);
+			state.SetCallbacks(StSelection, SelectionUpdate, null, SelectionBegin);
+			state.SetCallbacks(StInfo, InfoUpdate, null, InfoBegin);
+			state.SetCallbacks(StClosing, null, ClosingCoroutine);
+			state.SetCallbacks(StInfoOpening, InfoUpdate, InfoOpeningCoroutine, InfoOpeningBegin);
+			state.SetCallbacks(StInfoClosing, SelectionUpdate, InfoClosingCoroutine);
 			Add(state);
 			Add(new BeforeRenderHook(BeforeRender));
 			Add(selectionSelectWiggle = Wiggler.Create(0.4f, 4f));
@@ -150,16 +150,16 @@ public class TerminalTrigger : Trigger
 		public override void Added(Scene scene)
 		{
 			base.Added(scene);
-			state.State = 0;
+			state.State = StOpening;
 		}
 
 		public override void Update()
 		{
 			base.Update();
 			Player player = base.Scene.Tracker.GetEntity<Player>();
-			if (player == null || player.StateMachine.State != 11)
+			if (player == null || player.StateMachine.State != Player.StDummy)
 			{
-				state.State = 3;
+				state.State = StClosing;
 			}
 		}
 
@@ -197,13 +197,13 @@ public class TerminalTrigger : Trigger
 				else
 				{
 					Audio.Play("event:/Lakeside_MenuForward");
-					return 4;
+					return StInfoOpening;
 				}
 			}
 			else if (Input.MenuCancel.Pressed)
 			{
 				selectionBackWiggle.Start();
-				return 3;
+				return StClosing;
 			}
 			return state.State;
 		}
@@ -311,7 +311,7 @@ public class TerminalTrigger : Trigger
 			{
 				Audio.Play("event:/Lakeside_MenuBackwards");
 				infoBackWiggle.Start();
-				return 5;
+				return StInfoClosing;
 			}
 			return state.State;
 		}
@@ -328,7 +328,7 @@ public class TerminalTrigger : Trigger
 			};
 			Add(tween);
 			yield return tween.Wait();
-			state.State = 1;
+			state.State = StSelection;
 		}
 
 		public IEnumerator ClosingCoroutine()
@@ -365,7 +365,7 @@ public class TerminalTrigger : Trigger
 			};
 			Add(tween);
 			yield return tween.Wait();
-			state.State = 2;
+			state.State = StInfo;
 		}
 
 		private IEnumerator InfoClosingCoroutine()
@@ -380,7 +380,7 @@ public class TerminalTrigger : Trigger
 			};
 			Add(tween);
 			yield return tween.Wait();
-			state.State = 1;
+			state.State = StSelection;
 		}
 
 		private void BeforeRender()
@@ -390,9 +390,9 @@ public class TerminalTrigger : Trigger
 				SelectionTargetRender();
 				switch (state.State)
 				{
-					case 2:
-					case 4:
-					case 5:
+					case StInfo:
+					case StInfoOpening:
+					case StInfoClosing:
 						InfoTargetRender();
 						break;
 				}
@@ -409,9 +409,9 @@ public class TerminalTrigger : Trigger
 			SelectionRender();
 			switch (state.State)
 			{
-				case 2:
-				case 4:
-				case 5:
+				case StInfo:
+				case StInfoOpening:
+				case StInfoClosing:
 					InfoRender();
 					break;
 			}
@@ -431,15 +431,15 @@ public class TerminalTrigger : Trigger
 			Engine.Graphics.GraphicsDevice.SetRenderTarget(selectionTarget);
 			Engine.Graphics.GraphicsDevice.Clear(Color.Transparent);
 			Draw.SpriteBatch.Begin();
-			Utils.DrawOutlineRectCentered(960f, 540f, 960f, 600f, BgColor, OutlineColor, 6f);
+			Utils.DrawOutlineRectCentered(screenCenterX, screenCenterY, 960f, 600f, BgColor, OutlineColor, 6f);
 			for (int i = 0; i < 4; i++)
 			{
 				for (int j = 0; j < 3; j++)
 				{
 					int index = j * 4 + i;
 					bool isSelected = index == selectedIndex;
-					float x = 960f + ((float)i - 1.5f) * 210f;
-					float y = 540f + ((float)j - 1f) * 175f;
+					float x = screenCenterX + ((float)i - 1.5f) * 210f;
+					float y = screenCenterY + ((float)j - 1f) * 175f;
 					bool isTeleport = index == 11;
 					if (isSelected)
 					{
@@ -455,7 +455,7 @@ public class TerminalTrigger : Trigger
 					}
 					else
 					{
-						string relPath = ((index == 11) ? "teleportBackground" : "fishBackground");
+						string relPath = (isTeleport ? "teleportBackground" : "fishBackground");
 						MTexture background = GFX.Gui["Phobscodestuff/Lakesidecodestuff/terminal/" + relPath];
 						background.DrawCentered(new Vector2(x, y));
 					}
@@ -478,8 +478,8 @@ public class TerminalTrigger : Trigger
 			{
 				for (int l = 0; l < 3; l++)
 				{
-					float x = 960f + ((float)k - 1.5f) * 210f;
-					float y = 540f + ((float)l - 1f) * 175f;
+					float x = screenCenterX + ((float)k - 1.5f) * 210f;
+					float y = screenCenterY + ((float)l - 1f) * 175f;
 					int index = l * 4 + k;
 					string fallbackPath = ((index == 11) ? "characters/bird/fly00" : "characters/oldlady/idle00");
 					MTexture sprite = GFX.Game.GetOrDefault("objects/Phobscodestuff/Lakesidecodestuff/fish/" + fish[index], GFX.Game[fallbackPath]);
@@ -549,7 +549,7 @@ public class TerminalTrigger : Trigger
 			if (selectionTarget != null)
 			{
 				Vector2 origin = new Vector2(selectionTarget.Width, selectionTarget.Height) / 2;
-				Vector2 center = new Vector2(960f, 540f);
+				Vector2 center = new Vector2(screenCenterX, screenCenterY);
 				Vector2 position = center + new Vector2(selectionOffsetX, selectionOffsetY);
 				Color color = Calc.HsvToColor(0f, 0f, selectionAlpha) * (1f - (1f - selectionAlpha) / 2f);
 				Draw.SpriteBatch.Draw((RenderTarget2D)selectionTarget, position, selectionTarget.Bounds, color, 0f, origin, selectionScale, SpriteEffects.None, 0f);
@@ -560,7 +560,7 @@ public class TerminalTrigger : Trigger
 		{
 			if (infoTarget == null)
 			{
-				infoTarget = VirtualContent.CreateRenderTarget("lakeside-terminal-info-target", 1100, 850);
+				infoTarget = VirtualContent.CreateRenderTarget("lakeside-terminal-info-target", infoTotalWidth, 850);
 			}
 			Engine.Graphics.GraphicsDevice.SetRenderTarget(infoTarget);
 			Engine.Graphics.GraphicsDevice.Clear(Color.Transparent);
@@ -571,14 +571,14 @@ public class TerminalTrigger : Trigger
 			float height = 794f;
 			MTexture background = GFX.Gui["Phobscodestuff/Lakesidecodestuff/terminal/fishBackground"];
 			background.DrawJustified(new Vector2(x, y), Vector2.Zero, Color.White, 1.2272727f);
-			Utils.DrawHollowRect(x, y, 135f, 135f, OutlineColor, 6f);
-			float titleWidth = width - 50f - 135f;
-			Utils.DrawOutlineRect(x + 135f + 50f, y, titleWidth, 135f, BgColor, OutlineColor, 6f);
-			Utils.DrawOutlineRect(x, y + 135f + 50f, width, height - 50f - 135f, BgColor, OutlineColor, 6f);
-			Vector2 namePosition = new Vector2(titleWidth / 2f + 135f + 50f, 67.5f);
-			infoFishName.Draw(namePosition, Vector2.One / 2f, new Vector2(1.6f), 1f);
-			Vector2 descriptionPosition = new Vector2(x + 50f, y + 135f + 50f + 50f);
-			infoFishDescription.Draw(descriptionPosition, Vector2.Zero, new Vector2(0.7f), 1f);
+			Utils.DrawHollowRect(x, y, infoTitleBoxSize, infoTitleBoxSize, OutlineColor, 6f);
+			float titleWidth = width - infoGapSize - infoTitleBoxSize;
+			Utils.DrawOutlineRect(x + infoTitleBoxSize + infoGapSize, y, titleWidth, infoTitleBoxSize, BgColor, OutlineColor, 6f);
+			Utils.DrawOutlineRect(x, y + infoTitleBoxSize + infoGapSize, width, height - infoGapSize - infoTitleBoxSize, BgColor, OutlineColor, 6f);
+			Vector2 namePosition = new Vector2(titleWidth / 2f + infoTitleBoxSize + infoGapSize, 67.5f);
+			infoFishName.Draw(namePosition, Vector2.One / 2f, new Vector2(infoNameScale), 1f);
+			Vector2 descriptionPosition = new Vector2(x + infoDescMarginH, y + infoTitleBoxSize + infoGapSize + infoDescMarginV);
+			infoFishDescription.Draw(descriptionPosition, Vector2.Zero, new Vector2(infoDescScale), 1f);
 			Vector2 buttonPosition = new Vector2(x + 10f, y + height + 35f);
 			float buttonScale = 0.5f;
 			string backLabel = Dialog.Clean("lakeside_terminal_back");
@@ -596,7 +596,7 @@ public class TerminalTrigger : Trigger
 			if (infoTarget != null)
 			{
 				Vector2 origin = new Vector2(infoTarget.Width, infoTarget.Height) / 2;
-				Vector2 center = new Vector2(960f, 540f);
+				Vector2 center = new Vector2(screenCenterX, screenCenterY);
 				Vector2 position = center + new Vector2(infoOffsetX, infoOffsetY);
 				Draw.SpriteBatch.Draw((RenderTarget2D)infoTarget, position, infoTarget.Bounds, Color.White, 0f, origin, infoScale, SpriteEffects.None, 0f);
 			}
@@ -622,7 +622,7 @@ public class TerminalTrigger : Trigger
 			infoTarget = null;
 		}
 
-		private bool IsLockedTeleportSlot(int index) => Utils.Mod(index, 12) == 11 && !TeleportAvailable;
+		private bool IsLockedTeleportSlot(int index) => Utils.Mod(index, fish.Length) == 11 && !TeleportAvailable;
 	}
 
 	private int TerminalID;
@@ -678,7 +678,7 @@ public class TerminalTrigger : Trigger
 	private IEnumerator InteractRoutine(Player player)
 	{
 		base.Tag = Tags.Persistent | Tags.Global;
-		player.StateMachine.State = 11;
+		player.StateMachine.State = Player.StDummy;
 		player.ForceCameraUpdate = true;
 		Level level = SceneAs<Level>();
 		level.CanRetry = false;
@@ -699,7 +699,7 @@ public class TerminalTrigger : Trigger
 		yield return 0.2f;
 		level.CanRetry = true;
 		player.ForceCameraUpdate = false;
-		player.StateMachine.State = 0;
+		player.StateMachine.State = Player.StNormal;
 		base.Tag = 0;
 		if (hasTeleported)
 		{

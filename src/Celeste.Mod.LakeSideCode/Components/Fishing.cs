@@ -75,7 +75,7 @@ namespace Celeste.Mod.LakeSideCode.Components {
         public static int StaticStateUpdate(Player player) {
             Fishing fsh = player.Get<Fishing>();
             if (!player.onGround) {
-                return ExitStateTo(player, 0, fsh);
+                return ExitStateTo(player, Player.StNormal, fsh);
             }
             if (Input.Dash.Pressed && !fsh.windingUp) {
                 fsh.cancelRequested = true;
