@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using Celeste.Mod.Entities;
 using Celeste.Mod.LakeSideCode.FishDefs;
-using FMOD.Studio;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Monocle;
@@ -89,7 +88,7 @@ public class TerminalTrigger : Trigger
 
 		private bool showBlackScreen;
 
-		private Level level => base.SceneAs<Level>();
+		private Level level => SceneAs<Level>();
 
 		private Vector2 NodeScreenOffset
 		{
@@ -108,7 +107,7 @@ public class TerminalTrigger : Trigger
 			{
 				int row = infoSelectedIndex / 4;
 				int column = infoSelectedIndex % 4;
-				return new Vector2(((float)column - 1.5f) * 210f + selectionOffsetX, ((float)row - 1f) * 175f + selectionOffsetY);
+				return new Vector2((column - 1.5f) * 210f + selectionOffsetX, (row - 1f) * 175f + selectionOffsetY);
 			}
 		}
 
@@ -130,9 +129,9 @@ public class TerminalTrigger : Trigger
 
 		public FishTerminalMenu(TerminalTrigger parent)
 		{
-			base.Tag = Tags.HUD | Tags.Persistent | Tags.Global;
+			Tag = Tags.HUD | Tags.Persistent | Tags.Global;
 			this.parent = parent;
-			base.depth = -1000000;
+			depth = -1000000;
 			state = new StateMachine(10);
 			state.SetCallbacks(StOpening, null, OpeningCoroutine);
 			state.SetCallbacks(StSelection, SelectionUpdate, null, SelectionBegin);
@@ -156,7 +155,7 @@ public class TerminalTrigger : Trigger
 		public override void Update()
 		{
 			base.Update();
-			Player player = base.Scene.Tracker.GetEntity<Player>();
+			Player player = Scene.Tracker.GetEntity<Player>();
 			if (player == null || player.StateMachine.State != Player.StDummy)
 			{
 				state.State = StClosing;
@@ -263,9 +262,8 @@ public class TerminalTrigger : Trigger
 			isTeleporting = true;
 			parent.hasTeleported = true;
 			isLocked = true;
-			Level level = base.SceneAs<Level>();
-			EventInstance eventInstance = Audio.Play("event:/game/04_cliffside/snowball_spawn");
-			eventInstance.setVolume(0.5f);
+			Level level = SceneAs<Level>();
+			Audio.Play("event:/game/04_cliffside/snowball_spawn").setVolume(0.5f);
 			level.DoScreenWipe(wipeIn: false, delegate
 			{
 				Player player = level.Tracker.GetEntity<Player>();
@@ -385,7 +383,7 @@ public class TerminalTrigger : Trigger
 
 		private void BeforeRender()
 		{
-			if (!base.Scene.Paused)
+			if (!Scene.Paused)
 			{
 				SelectionTargetRender();
 				switch (state.State)
@@ -402,7 +400,7 @@ public class TerminalTrigger : Trigger
 		public override void Render()
 		{
 			base.Render();
-			if (base.Scene.Paused)
+			if (Scene.Paused)
 			{
 				return;
 			}
@@ -438,8 +436,8 @@ public class TerminalTrigger : Trigger
 				{
 					int index = j * 4 + i;
 					bool isSelected = index == selectedIndex;
-					float x = screenCenterX + ((float)i - 1.5f) * 210f;
-					float y = screenCenterY + ((float)j - 1f) * 175f;
+					float x = screenCenterX + (i - 1.5f) * 210f;
+					float y = screenCenterY + (j - 1f) * 175f;
 					bool isTeleport = index == 11;
 					if (isSelected)
 					{
@@ -455,11 +453,11 @@ public class TerminalTrigger : Trigger
 					}
 					else
 					{
-						string relPath = (isTeleport ? "teleportBackground" : "fishBackground");
+						string relPath = isTeleport ? "teleportBackground" : "fishBackground";
 						MTexture background = GFX.Gui["Phobscodestuff/Lakesidecodestuff/terminal/" + relPath];
 						background.DrawCentered(new Vector2(x, y));
 					}
-					Color color = (isTeleport ? Calc.HexToColor("bdd6ff") : OutlineColor);
+					Color color = isTeleport ? Calc.HexToColor("bdd6ff") : OutlineColor;
 					Utils.DrawHollowRectCentered(x, y, 110f, 110f, color, 6f);
 				}
 			}
@@ -470,7 +468,7 @@ public class TerminalTrigger : Trigger
 			string selectLabel = Dialog.Clean("lakeside_terminal_select");
 			float selectWidth = ReverseButtonUI.Width(selectLabel, Input.MenuConfirm);
 			ReverseButtonUI.Render(buttonPosition, selectLabel, Input.MenuConfirm, buttonScale, selectionSelectWiggle.Value * 0.05f, 1f);
-			buttonPosition.X += buttonScale * selectWidth + (float)buttonGap;
+			buttonPosition.X += buttonScale * selectWidth + buttonGap;
 			ReverseButtonUI.Render(buttonPosition, backLabel, Input.MenuCancel, buttonScale, selectionBackWiggle.Value * 0.05f, 1f);
 			Draw.SpriteBatch.End();
 			Draw.SpriteBatch.Begin(SpriteSortMode.Deferred, BlendState.AlphaBlend, SamplerState.PointClamp, DepthStencilState.None, RasterizerState.CullCounterClockwise);
@@ -478,10 +476,10 @@ public class TerminalTrigger : Trigger
 			{
 				for (int l = 0; l < 3; l++)
 				{
-					float x = screenCenterX + ((float)k - 1.5f) * 210f;
-					float y = screenCenterY + ((float)l - 1f) * 175f;
+					float x = screenCenterX + (k - 1.5f) * 210f;
+					float y = screenCenterY + (l - 1f) * 175f;
 					int index = l * 4 + k;
-					string fallbackPath = ((index == 11) ? "characters/bird/fly00" : "characters/oldlady/idle00");
+					string fallbackPath = index == 11 ? "characters/bird/fly00" : "characters/oldlady/idle00";
 					MTexture sprite = GFX.Game.GetOrDefault("objects/Phobscodestuff/Lakesidecodestuff/fish/" + fish[index], GFX.Game[fallbackPath]);
 					Color tint = Color.White;
 					if (index != 11 && ShowBlackSprite(fish[index]))
@@ -552,7 +550,7 @@ public class TerminalTrigger : Trigger
 				Vector2 center = new Vector2(screenCenterX, screenCenterY);
 				Vector2 position = center + new Vector2(selectionOffsetX, selectionOffsetY);
 				Color color = Calc.HsvToColor(0f, 0f, selectionAlpha) * (1f - (1f - selectionAlpha) / 2f);
-				Draw.SpriteBatch.Draw((RenderTarget2D)selectionTarget, position, selectionTarget.Bounds, color, 0f, origin, selectionScale, SpriteEffects.None, 0f);
+				Draw.SpriteBatch.Draw(selectionTarget, position, selectionTarget.Bounds, color, 0f, origin, selectionScale, SpriteEffects.None, 0f);
 			}
 		}
 
@@ -598,7 +596,7 @@ public class TerminalTrigger : Trigger
 				Vector2 origin = new Vector2(infoTarget.Width, infoTarget.Height) / 2;
 				Vector2 center = new Vector2(screenCenterX, screenCenterY);
 				Vector2 position = center + new Vector2(infoOffsetX, infoOffsetY);
-				Draw.SpriteBatch.Draw((RenderTarget2D)infoTarget, position, infoTarget.Bounds, Color.White, 0f, origin, infoScale, SpriteEffects.None, 0f);
+				Draw.SpriteBatch.Draw(infoTarget, position, infoTarget.Bounds, Color.White, 0f, origin, infoScale, SpriteEffects.None, 0f);
 			}
 		}
 
@@ -656,9 +654,8 @@ public class TerminalTrigger : Trigger
 	public TerminalTrigger(EntityData data, Vector2 offset)
 		: base(data, offset)
 	{
-		int terminalID = data.Int("terminalID", 1);
 		nodePosition = data.NodesOffset(offset)[0];
-		TerminalID = terminalID;
+		TerminalID = data.Int("terminalID", 1);
 		TeleportRoom = data.Attr("teleportRoom", "");
 		TeleportCoordinates = new Vector2(data.Float("teleportX"), data.Float("teleportY"));
 		Add(talk = new TalkComponent(new Rectangle(0, 0, data.Width, data.Height), new Vector2(data.Width / 2, 0f), OnInteract));
@@ -677,7 +674,7 @@ public class TerminalTrigger : Trigger
 
 	private IEnumerator InteractRoutine(Player player)
 	{
-		base.Tag = Tags.Persistent | Tags.Global;
+		Tag = Tags.Persistent | Tags.Global;
 		player.StateMachine.State = Player.StDummy;
 		player.ForceCameraUpdate = true;
 		Level level = SceneAs<Level>();
@@ -700,7 +697,7 @@ public class TerminalTrigger : Trigger
 		level.CanRetry = true;
 		player.ForceCameraUpdate = false;
 		player.StateMachine.State = Player.StNormal;
-		base.Tag = 0;
+		Tag = 0;
 		if (hasTeleported)
 		{
 			RemoveSelf();

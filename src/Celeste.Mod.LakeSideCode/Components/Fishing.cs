@@ -245,7 +245,7 @@ namespace Celeste.Mod.LakeSideCode.Components {
                 fsh.lure.Position.X = MathHelper.Lerp(fsh.lure.WaterHitX, player.Position.X, hud.struggleProgress * 0.5f);
                 if (fsh.lure.CollideCheck<Solid>()) fsh.lure.Position.X = oldPos;
 
-                if (fsh.catchAudio != null) fsh.catchAudio.setPitch(1f + 0.8f * (float)hud.struggleProgress);
+                if (fsh.catchAudio != null) fsh.catchAudio.setPitch(1f + 0.8f * hud.struggleProgress);
                 if (onTarget && fsh.catchAudio == null) fsh.catchAudio = Audio.Loop("event:/Lakeside_RodReel");
                 if (!onTarget && fsh.catchAudio != null) {
                     fsh.catchAudio.stop(STOP_MODE.IMMEDIATE);
@@ -350,7 +350,7 @@ namespace Celeste.Mod.LakeSideCode.Components {
         }
 
         public bool EnterState() {
-            if (!(LakeSideCodeModule.Session.HasFishingRod)) return false;
+            if (!LakeSideCodeModule.Session.HasFishingRod) return false;
             if (Entity is not Player { } player) return false;
             if (player.Ducking) return false;
             if (player.Holding != null) return false;

@@ -376,7 +376,7 @@ namespace Celeste.Mod.LakeSideCode.Entities
 
 		static IEnumerator CookedFishSequence(CookTrigger ct, Entity e,FishType origType)
         {
-            bool failed = !((origType != FishType.Cooked) && ((origType == FishType.Trout) || (origType == FishType.Bass)) && ct.FlagCheck);
+            bool failed = !(origType != FishType.Cooked && (origType == FishType.Trout || origType == FishType.Bass) && ct.FlagCheck);
 
             if (failed)
             {

@@ -49,7 +49,7 @@ namespace Celeste.Mod.LakeSideCode.Entities
         #region Init
         public FishingHUD()
         {
-            Tag = (int)(Tags.HUD | Tags.Global);
+            Tag = Tags.HUD | Tags.Global;
             Add(new BeforeRenderHook(BeforeRender));
 
             struggleBgTex = GFX.Gui["Phobscodestuff/Lakesidecodestuff/strugglebar_interior"];

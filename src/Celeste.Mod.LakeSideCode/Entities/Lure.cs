@@ -4,7 +4,6 @@ using Microsoft.Xna.Framework;
 using Monocle;
 using MonoMod.ModInterop;
 using System;
-using System.Linq;
 
 namespace Celeste.Mod.LakeSideCode.Entities
 {
@@ -189,7 +188,7 @@ namespace Celeste.Mod.LakeSideCode.Entities
             base.Render();
             SimpleCurve simpleCurve = new(LineBeginPoint, Position, Vector2.Zero);
             Level level = SceneAs<Level>();
-            Vector2 vector = new((float)Math.Sin((double)(sineX + level.WindSineTimer * 2f)), (float)Math.Sin((double)(sineY + level.WindSineTimer * 2.8f))); vector *= 8f;
+            Vector2 vector = new((float)Math.Sin(sineX + level.WindSineTimer * 2f), (float)Math.Sin(sineY + level.WindSineTimer * 2.8f)); vector *= 8f;
             vector *= level.VisualWind;
             simpleCurve.Control = (simpleCurve.Begin + simpleCurve.End) / 2f + new Vector2(0f, 24f) + vector;
             Vector2 last = simpleCurve.Begin;
@@ -227,7 +226,7 @@ namespace Celeste.Mod.LakeSideCode.Entities
         {
             try
             {
-                foreach (var trigger in Scene.Tracker.GetEntities<Trigger>().Cast<Trigger>())
+                foreach (var trigger in Scene.Tracker.GetEntities<Trigger>())
                 {
                     if (trigger is FishingTrigger fishingTrigger && CollideCheck(trigger))
                     {

@@ -18,7 +18,7 @@ public class NewfishPopup : Entity
 
     public NewfishPopup(FishType type)
     {
-        Tag = (int)(Tags.HUD | Tags.Global);
+        Tag = Tags.HUD | Tags.Global;
         fishType = type;
 
         sprite = GFX.SpriteBank.Create("LakeSideCode_3DFISH");
