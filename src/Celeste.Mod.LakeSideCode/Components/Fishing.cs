@@ -92,11 +92,11 @@ namespace Celeste.Mod.LakeSideCode.Components {
 
             bool facingLeft = player.Facing == Facings.Left;
             float power = 0f;
-            float leftAngle = !facingLeft ? -0.2f : 0.2f - MathF.PI;
+            float castAngle = !facingLeft ? -0.2f : 0.2f - MathF.PI;
             float lineMag = 120f;
             float targetAngle = !facingLeft ? -0.82f : 0.82f - MathF.PI;
 
-            player.Scene.Add(fsh.lure = new Lure(player.TopCenter, Calc.AngleToVector(leftAngle, lineMag)));
+            player.Scene.Add(fsh.lure = new Lure(player.TopCenter, Calc.AngleToVector(castAngle, lineMag)));
             fsh.lure.Visible = false;
 
             yield return null;
@@ -106,11 +106,11 @@ namespace Celeste.Mod.LakeSideCode.Components {
             while (power < 0.95f || Input.Dash.Check) {
                 power += Engine.DeltaTime;
                 if (Input.Dash.Check) {
-                    leftAngle = Calc.Approach(leftAngle, targetAngle, 0.62f * Engine.DeltaTime / 2f);
+                    castAngle = Calc.Approach(castAngle, targetAngle, 0.62f * Engine.DeltaTime / 2f);
                     lineMag = Calc.Approach(lineMag, 200, 80f * Engine.DeltaTime / 2f);
                 }
 
-                fsh.lure.Velocity = Calc.AngleToVector(leftAngle, lineMag);
+                fsh.lure.Velocity = Calc.AngleToVector(castAngle, lineMag);
 
                 yield return null;
             }

@@ -157,16 +157,16 @@ namespace Celeste.Mod.LakeSideCode.Entities
 			{
 				if (HoldableComponent.ShouldHaveGravity)
 				{
-					float target1 = 800;
-					if (Math.Abs(speed.Y) <= 30) target1 *= 0.5f;
+					float gravity = 800;
+					if (Math.Abs(speed.Y) <= 30) gravity *= 0.5f;
 
-					float target2 = 350;
-					if (speed.Y < 0) target2 *= 0.5f;
+					float airFriction = 350;
+					if (speed.Y < 0) airFriction *= 0.5f;
 
-					speed.X = Calc.Approach(speed.X, 0, target2 * Engine.DeltaTime);
+					speed.X = Calc.Approach(speed.X, 0, airFriction * Engine.DeltaTime);
 
 					if (noGravityTimer > 0) noGravityTimer -= Engine.DeltaTime;
-					else speed.Y = Calc.Approach(speed.Y, 200, target1 * Engine.DeltaTime);
+					else speed.Y = Calc.Approach(speed.Y, 200, gravity * Engine.DeltaTime);
 				}
 			}
 
@@ -239,12 +239,12 @@ namespace Celeste.Mod.LakeSideCode.Entities
 					var r0 = (float)i / 5 * rad;
 					var r1 = (float)(i + 1) / 5 * rad;
 
-					var area = Position + new Vector2((float)Math.Sin(r0), -(float)Math.Cos(r0)) * 16;
-					var area2 = Position + new Vector2((float)Math.Sin(r1), -(float)Math.Cos(r1)) * 16;
+					var lineStart = Position + new Vector2((float)Math.Sin(r0), -(float)Math.Cos(r0)) * 16;
+					var lineEnd = Position + new Vector2((float)Math.Sin(r1), -(float)Math.Cos(r1)) * 16;
 
-					var lerper = (float)Math.Floor(10 / Math.Pow(bombTimer + 0.75f, 2) % 2);
+					var flash = (float)Math.Floor(10 / Math.Pow(bombTimer + 0.75f, 2) % 2);
 
-					Draw.Line(area, area2, Color.Lerp(Color.Red, Color.White, lerper), 2);
+					Draw.Line(lineStart, lineEnd, Color.Lerp(Color.Red, Color.White, flash), 2);
 				}
 			}
 		}

@@ -188,9 +188,9 @@ namespace Celeste.Mod.LakeSideCode.Entities
             base.Render();
             SimpleCurve simpleCurve = new(LineBeginPoint, Position, Vector2.Zero);
             Level level = SceneAs<Level>();
-            Vector2 vector = new((float)Math.Sin(sineX + level.WindSineTimer * 2f), (float)Math.Sin(sineY + level.WindSineTimer * 2.8f)); vector *= 8f;
-            vector *= level.VisualWind;
-            simpleCurve.Control = (simpleCurve.Begin + simpleCurve.End) / 2f + new Vector2(0f, 24f) + vector;
+            Vector2 wind = new((float)Math.Sin(sineX + level.WindSineTimer * 2f), (float)Math.Sin(sineY + level.WindSineTimer * 2.8f)); wind *= 8f;
+            wind *= level.VisualWind;
+            simpleCurve.Control = (simpleCurve.Begin + simpleCurve.End) / 2f + new Vector2(0f, 24f) + wind;
             Vector2 last = simpleCurve.Begin;
             for (int i = 1; i <= 16; i++)
             {

@@ -18,8 +18,8 @@ namespace Celeste.Mod.LakeSideCode.Entities {
         private readonly string flag;
 
         private readonly string endingFlag;
-        private readonly string colorgradeA;
-        private readonly string colorgradeB;
+        private readonly string closedColorgrade;
+        private readonly string openColorgrade;
         private readonly float endAmbience;
 
         private bool inSequence;
@@ -41,8 +41,8 @@ namespace Celeste.Mod.LakeSideCode.Entities {
             eventName = data.Attr("eventName");
             flag = data.Attr("flag", "");
             endingFlag = data.Attr("endFlag", "");
-            colorgradeA = data.Attr("closedColorgrade");
-            colorgradeB = data.Attr("openColorgrade");
+            closedColorgrade = data.Attr("closedColorgrade");
+            openColorgrade = data.Attr("openColorgrade");
             endAmbience = data.Float("endAmbience");
 
             duration = data.Float("duration", 4f);
@@ -99,7 +99,7 @@ namespace Celeste.Mod.LakeSideCode.Entities {
             }
             MoveTo(state ? node : start);
             if (Scene is Level level) {
-                level.SnapColorGrade(state ? colorgradeB : colorgradeA);
+                level.SnapColorGrade(state ? openColorgrade : closedColorgrade);
             }
         }
 
@@ -112,7 +112,7 @@ namespace Celeste.Mod.LakeSideCode.Entities {
             float volume = 0f;
             Audio.CurrentAmbienceEventInstance?.getVolume(out volume, out var _ );
             PlaySound();
-            level.NextColorGrade(colorgradeB, 1f / duration);
+            level.NextColorGrade(openColorgrade, 1f / duration);
             for (float i = 0f; i < 1f; i += Engine.DeltaTime / duration) {
                 if (player is null || player.Dead) {
                     level.Session.SetFlag(flag, false);
